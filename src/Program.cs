@@ -326,7 +326,7 @@ namespace PaymentBridge
             try { phone = (string)(data["phone"] ?? ""); } catch { }
             try { traderType = (string)(data["traderType"] ?? "00"); } catch { }
 
-            int supply = (int)Math.Floor(amount / 1.1);
+            int supply = (int)Math.Floor(amount / 1.1m);
             int taxAmt = amount - supply;
 
             char sep = (char)0x1C;
