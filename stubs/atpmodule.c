@@ -88,7 +88,6 @@ int AllThatPayCatReqMC(int iCmd, const unsigned char *pInBuf, int iInLength)
         strcpy(answer[4], "N");
         strcpy(answer[5], "TEST CARD CO");
         strcpy(answer[6], "TEST ISSUER");
-        strcpy(answer[7], "");
         strcpy(answer[8], "N");
         strcpy(answer[9], "0001");
         strcpy(answer[10], "0");
