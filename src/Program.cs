@@ -6,6 +6,7 @@ using System.Threading;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
 
 namespace PaymentBridge
@@ -113,7 +114,7 @@ namespace PaymentBridge
                     string[] lines = output.Split('\n');
                     foreach (string line in lines)
                     {
-                        if (line.Contains("LISTENING") && line.Contains(p.Id.ToString()))
+                        if (line.Contains("LISTENING") && line.Trim().EndsWith(" " + p.Id))
                         {
                             string[] parts = line.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                             if (parts.Length >= 2)
@@ -198,8 +199,13 @@ namespace PaymentBridge
             try
             {
                 string path = request.Url.AbsolutePath.ToLower();
+                Uri origin;
 
-                if (path == "/api/status")
+                if (request.Headers["Origin"] != null && !(Uri.TryCreate(request.Headers["Origin"], UriKind.Absolute, out origin) && origin.IsLoopback))
+                {
+                    responseText = json.Serialize(new { success = false, message = "Origin not allowed" });
+                }
+                else if (path == "/api/status")
                 {
                     responseText = json.Serialize(new
                     {
@@ -249,8 +255,12 @@ namespace PaymentBridge
             byte[] buffer = Encoding.UTF8.GetBytes(responseText);
             response.ContentType = "application/json; charset=utf-8";
             response.ContentLength64 = buffer.Length;
-            response.OutputStream.Write(buffer, 0, buffer.Length);
-            response.Close();
+            try
+            {
+                response.OutputStream.Write(buffer, 0, buffer.Length);
+                response.Close();
+            }
+            catch { response.Abort(); }
         }
 
         static string ReadBody(HttpListenerRequest request)
@@ -263,6 +273,7 @@ namespace PaymentBridge
 
         // ==================== CARD PROCESSING ====================
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         static string ProcessCard(string cmd, dynamic data)
         {
             int amount = 0, tax = 0;
@@ -315,6 +326,7 @@ namespace PaymentBridge
 
         // ==================== CASH RECEIPT ====================
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         static string ProcessCashReceipt(string cmd, dynamic data)
         {
             int amount = 0, tax = 0;
@@ -326,7 +338,7 @@ namespace PaymentBridge
             try { phone = (string)(data["phone"] ?? ""); } catch { }
             try { traderType = (string)(data["traderType"] ?? "00"); } catch { }
 
-            int supply = (int)Math.Floor(amount / 1.1m);
+            int supply = data.ContainsKey("tax") ? amount - tax : (int)Math.Floor(amount / 1.1m);
             int taxAmt = amount - supply;
 
             char sep = (char)0x1C;

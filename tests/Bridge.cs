@@ -10,7 +10,8 @@ using System.Web.Script.Serialization;
 
 namespace PaymentBridge.Tests
 {
-    // Starts the built PaymentBridge.exe under Mono, and the gateway stand-in, as start.sh does.
+    // Starts the built PaymentBridge.exe under Mono, and the gateway stand-in, as start.sh does,
+    // with tests/netstat in front of stubs/netstat.
     public sealed class Bridge : IDisposable
     {
         static readonly string Root = FindRoot();
@@ -44,11 +45,12 @@ namespace PaymentBridge.Tests
         public string GatewayOutput { get { lock (gatewayOutput) return gatewayOutput.ToString(); } }
         public bool Exited(int milliseconds) => program.WaitForExit(milliseconds);
 
-        public static Dictionary<string, object> Call(string path, string body = null)
+        public static Dictionary<string, object> Call(string path, string body = null, string origin = null)
         {
             using (var web = new WebClient { Encoding = Encoding.UTF8 })
             {
                 web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                if (origin != null) web.Headers["Origin"] = origin;
                 string url = "http://localhost:7779" + path;
                 string reply = body == null ? web.DownloadString(url) : web.UploadString(url, body);
                 return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reply);
@@ -88,7 +90,7 @@ namespace PaymentBridge.Tests
             var info = new ProcessStartInfo(file, arguments)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             string stubs = Path.Combine(Root, "stubs");
-            info.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["PATH"] = Path.Combine(Root, "tests") + ":" + stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             info.EnvironmentVariables["LD_LIBRARY_PATH"] = stubs;
             var process = new Process { StartInfo = info };
             DataReceivedEventHandler append = (s, e) => { if (e.Data != null) lock (sink) sink.AppendLine(e.Data); };

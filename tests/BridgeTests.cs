@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -64,6 +66,9 @@ namespace PaymentBridge.Tests
             Assert.Equal(processType, reply["processType"]);
             Assert.NotEqual("", reply["approvalNo"]);
             bridge.WaitFor(() => bridge.Output.Contains(processType + "|00|1000|100|||01012345678|"));
+
+            Bridge.Call(path, "{\"amount\":1100,\"tax\":0}");
+            bridge.WaitFor(() => bridge.Output.Contains(processType + "|00|1100|0|"));
         }
 
         [Fact]
@@ -77,6 +82,19 @@ namespace PaymentBridge.Tests
             var notJson = Bridge.Call("/api/card/approve", "amount=1000");
             Assert.Equal(false, notJson["success"]);
             Assert.Equal(parserError.Message, notJson["message"]);
+
+            var foreign = Bridge.Call("/api/card/approve", "{\"amount\":1000}", "http://shop.example");
+            Assert.Equal(new Dictionary<string, object> { ["success"] = false, ["message"] = "Origin not allowed" }, foreign);
+            Assert.Equal(true, Bridge.Call("/api/card/approve", "{\"amount\":1000}", "http://localhost:8080")["success"]);
+
+            // A client that goes away while the card payment runs leaves the program serving.
+            byte[] request = Encoding.ASCII.GetBytes("POST /api/card/approve HTTP/1.1\r\nHost: localhost\r\nContent-Length: 12\r\n\r\n{\"amount\":3}");
+            using (var client = new TcpClient("127.0.0.1", 7779) { LingerState = new LingerOption(true, 0) })
+            {
+                client.GetStream().Write(request, 0, request.Length);
+                bridge.WaitFor(() => bridge.Output.Contains("D1|00|0|3|0|"));
+            }
+            Thread.Sleep(1000);
 
             Assert.Equal(true, Bridge.Call("/api/status")["success"]);
         }
